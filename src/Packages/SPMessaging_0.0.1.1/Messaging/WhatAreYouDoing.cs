@@ -257,6 +257,7 @@ namespace SPMessaging
             GridView1.AutoGenerateColumns = false;
             GridView1.GridLines = GridLines.None;
             GridView1.ShowHeader = false;
+            GridView1.PageSize = maxMessagesPage;
             GridView1.RowDataBound += new GridViewRowEventHandler(GridView1_RowDataBound);
             GridView1.PageIndexChanging += new GridViewPageEventHandler(GridView1_PageIndexChanging);
             GridView1.RowCommand += new GridViewCommandEventHandler(GridView1_RowCommand);          
