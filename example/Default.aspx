@@ -26,6 +26,12 @@
             MaxMessagesPage = int.Parse(Setting("MaxMessagesPage", "2"))
         });
     }
+
+    protected void Page_PreRender(object sender, EventArgs e)
+    {
+        // Mono writes the startup scripts with nothing between them: this ends the web part's before Sys.Application.initialize().
+        ClientScript.RegisterStartupScript(GetType(), "end", ";", true);
+    }
 </script>
 <!DOCTYPE html>
 <html>
