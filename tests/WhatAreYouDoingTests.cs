@@ -27,7 +27,8 @@ public class Site : IDisposable
         for (var clock = Stopwatch.StartNew(); ; Thread.Sleep(1000))
         {
             try { if (new HttpClient().GetAsync(Url).Result.IsSuccessStatusCode) return; }
-            catch (AggregateException) when (clock.Elapsed < TimeSpan.FromMinutes(3)) { }
+            catch (AggregateException) { }
+            Assert.True(clock.Elapsed < TimeSpan.FromMinutes(3), "The example site did not start.");
         }
     }
 
