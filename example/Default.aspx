@@ -1,8 +1,8 @@
 <%@ Page Language="C#" %>
 <%@ Import Namespace="System.Security.Principal" %>
 <script runat="server">
-    // The host's part, as SharePoint does it: the signed-in user (?user=, else one fixed user; the form's action keeps it
-    // across postbacks) and the web part's shared properties, set as its tool pane would (?ListName= and so on, else small values).
+    // The host's part: the signed-in user (here ?user=, else one fixed user; the form's action keeps it across postbacks)
+    // and the web part's shared properties, set as SharePoint's tool pane would (here ?ListName= and so on, else small values).
     public class HostedPart : SPMessaging.WhatAreYouDoing
     {
         // Mono's WebPart.Direction getter throws NotImplementedException when the part renders.

@@ -39,6 +39,6 @@ namespace Microsoft.Office.Server.UserProfiles
 
     public class UserProfileValue
     {
-        public object Value { get; set; }
+        public object Value { get; internal set; }
     }
 }

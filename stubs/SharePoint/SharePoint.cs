@@ -45,7 +45,7 @@ namespace Microsoft.SharePoint
 
     public class SPUser
     {
-        public int ID { get; set; }
+        internal int ID { get; set; }
         public string Name { get; set; }
         public string LoginName { get; set; }
     }
