@@ -55,7 +55,7 @@ public class Browser
 
     public Browser Post(string text) => Submit(new Dictionary<string, string>
     {
-        [Field("text")] = text,
+        [Regex.Match(Html, "<input type=\"text\" name=\"([^\"]+)\"").Groups[1].Value] = text,
         [Regex.Match(Html, "name=\"([^\"]+)\" value=\"Update\"").Groups[1].Value] = "Update",
     });
 
@@ -66,8 +66,6 @@ public class Browser
         Assert.NotEqual("", target);
         return Submit(new Dictionary<string, string> { ["__EVENTTARGET"] = target, ["__EVENTARGUMENT"] = argument });
     }
-
-    string Field(string type) => Regex.Match(Html, "<input type=\"" + type + "\" name=\"([^\"]+)\"").Groups[1].Value;
 
     Browser Submit(Dictionary<string, string> form)
     {
