@@ -81,12 +81,12 @@ namespace Microsoft.SharePoint
         public int ItemCount => rows.Count;
         public SPListItem GetItemById(int id) => rows.First(i => i.ID == id);
 
-        // Applies the query's OrderBy: Ascending "TRUE" ascends, any other value descends.
+        // Applies the query's OrderBy, whose Ascending is TRUE or FALSE.
         public SPListItemCollection GetItems(SPQuery query)
         {
             XElement field = XElement.Parse(query.Query).Element("FieldRef");
             string name = (string)field.Attribute("Name");
-            bool ascending = string.Equals((string)field.Attribute("Ascending"), "TRUE", StringComparison.OrdinalIgnoreCase);
+            bool ascending = bool.Parse((string)field.Attribute("Ascending"));
             return new SPListItemCollection(this, ascending ? rows.OrderBy(i => i[name]) : rows.OrderByDescending(i => i[name]));
         }
     }

@@ -173,7 +173,7 @@ namespace SPMessaging
                     dt.Columns.Add(new DataColumn("Sender", typeof(string)));
 
                     SPQuery query = new SPQuery();
-                    query.Query = "<OrderBy><FieldRef Ascending='DESC' Name='Created' /></OrderBy>";
+                    query.Query = "<OrderBy><FieldRef Ascending='FALSE' Name='Created' /></OrderBy>";
                     SPListItemCollection items = storageList.GetItems(query);
 
                     foreach (SPListItem item in items)
