@@ -31,11 +31,13 @@ namespace Microsoft.SharePoint
         public SPSite(Guid id) { ID = id; }
         public Guid ID { get; }
         public SPWeb OpenWeb() => web;
+        public SPWeb OpenWeb(Guid id) => id == web.ID ? web : throw new ArgumentException("No web " + id);
         public void Dispose() { }
     }
 
     public class SPWeb : IDisposable
     {
+        public Guid ID { get; } = Guid.NewGuid();
         public SPListCollection Lists { get; } = new SPListCollection();
         public SPUserCollection SiteUsers { get; } = new SPUserCollection();
         public bool AllowUnsafeUpdates { get; set; }

@@ -344,7 +344,7 @@ namespace SPMessaging
                 using (SPSite osite = new SPSite(SPContext.Current.Site.ID))
                 {
 
-                    using (SPWeb oWeb = osite.OpenWeb())
+                    using (SPWeb oWeb = osite.OpenWeb(SPContext.Current.Web.ID))
                     {
 
                         oWeb.AllowUnsafeUpdates = true;
@@ -446,7 +446,7 @@ namespace SPMessaging
                 using (SPSite osite = new SPSite(SPContext.Current.Site.ID))
                 {
 
-                    using (SPWeb oWeb = osite.OpenWeb())
+                    using (SPWeb oWeb = osite.OpenWeb(SPContext.Current.Web.ID))
                     {
                         oWeb.AllowUnsafeUpdates = true;
                         SPList theList = oWeb.Lists[listName];
