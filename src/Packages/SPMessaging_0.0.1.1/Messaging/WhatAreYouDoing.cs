@@ -376,6 +376,7 @@ namespace SPMessaging
                 }
             });
 
+            ListExists(listName);
         }
 
 
