@@ -181,7 +181,7 @@ namespace SPMessaging
                         SPUser user = GetUserFromList(item);
                         DataRow row = dt.NewRow();
                         row["ItemID"] = item["ID"];
-                        if (!String.IsNullOrEmpty(GetUserPictureUrl(user.LoginName)))
+                        if (user != null && !String.IsNullOrEmpty(GetUserPictureUrl(user.LoginName)))
                         {
                             row["PictureURL"] = GetUserPictureUrl(user.LoginName);
                         }
@@ -191,7 +191,9 @@ namespace SPMessaging
                         }
                         row["DateAdded"] = ToRelativeDate(Convert.ToDateTime(item["Created"]));
                         row["Title"] = item["Message"].ToString();                        
-                        if (!string.IsNullOrEmpty(user.Name))
+                        if (user == null)
+                            row["Sender"] = string.Empty;
+                        else if (!string.IsNullOrEmpty(user.Name))
                             row["Sender"] = RemoveDomain(user.Name);
                         else
                             row["Sender"] = RemoveDomain(user.LoginName);
@@ -614,7 +616,7 @@ namespace SPMessaging
 
         private bool IsUserMessageCreator(SPUser sender)
         {
-            return site.CurrentUser.LoginName == sender.LoginName;
+            return sender != null && site.CurrentUser.LoginName == sender.LoginName;
         }
 
 
