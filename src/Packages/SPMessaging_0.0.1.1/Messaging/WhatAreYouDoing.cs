@@ -155,7 +155,6 @@ namespace SPMessaging
 
             if (site == null)
             {
-                SPSite colSite = SPContext.Current.Site;
                 site = SPContext.Current.Web;
 
             }
@@ -553,7 +552,6 @@ namespace SPMessaging
 
             if (site == null)
             {
-                SPSite colSite = SPContext.Current.Site;
                 site = SPContext.Current.Web;
 
             }
