@@ -212,14 +212,14 @@ namespace SPMessaging
 
         protected override void CreateChildControls()
         {
-            System.Web.UI.HtmlControls.HtmlGenericControl myscript = new System.Web.UI.HtmlControls.HtmlGenericControl("script");
-            myscript.Attributes["src"] = "/_layouts/jquery-1.3.2.js";
-            this.Page.Header.Controls.Add(myscript);  
+            System.Web.UI.HtmlControls.HtmlGenericControl jQueryScript = new System.Web.UI.HtmlControls.HtmlGenericControl("script");
+            jQueryScript.Attributes["src"] = "/_layouts/jquery-1.3.2.js";
+            this.Page.Header.Controls.Add(jQueryScript);  
 
         
-            System.Web.UI.HtmlControls.HtmlGenericControl myscript2 = new System.Web.UI.HtmlControls.HtmlGenericControl("script");
-            myscript2.Attributes["src"] = "/_layouts/jquery.charcounter.js";
-            this.Page.Header.Controls.Add(myscript2);            
+            System.Web.UI.HtmlControls.HtmlGenericControl charCounterScript = new System.Web.UI.HtmlControls.HtmlGenericControl("script");
+            charCounterScript.Attributes["src"] = "/_layouts/jquery.charcounter.js";
+            this.Page.Header.Controls.Add(charCounterScript);            
 
             if (System.Web.UI.ScriptManager.GetCurrent(Page) == null)
             {
