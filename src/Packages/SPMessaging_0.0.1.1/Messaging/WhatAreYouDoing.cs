@@ -428,10 +428,10 @@ namespace SPMessaging
 
             string message = HttpUtility.HtmlEncode(txtWhatAreYouDoing.Text);
 
-            Regex ex = new Regex(@"(http:\/\/([\w.]+\/?)\S*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-            message = ex.Replace(message, "<a href=\"$1\" target=\"_blank\">$1</a>");
-            Regex ex2 = new Regex(@"([a-zA-Z_0-9.-]+\@[a-zA-Z_0-9.-]+\.\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-            message = ex2.Replace(message, "<a href=mailto:$1>$1</a>");
+            Regex linkRegex = new Regex(@"(http:\/\/([\w.]+\/?)\S*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            message = linkRegex.Replace(message, "<a href=\"$1\" target=\"_blank\">$1</a>");
+            Regex mailRegex = new Regex(@"([a-zA-Z_0-9.-]+\@[a-zA-Z_0-9.-]+\.\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            message = mailRegex.Replace(message, "<a href=mailto:$1>$1</a>");
 
             item["Message"] = message;//Requires Title Field in List.
             item["Sender"] = site.CurrentUser;
