@@ -600,12 +600,9 @@ namespace SPMessaging
         {
             if (source.Contains("\\"))
             {
-                string sureName;
-                sureName = System.Text.RegularExpressions.Regex.Replace(source,
+                return System.Text.RegularExpressions.Regex.Replace(source,
                     ".*\\\\(.*)", "$1",
                     System.Text.RegularExpressions.RegexOptions.None);
-
-                return sureName;
             }
 
             return source;
